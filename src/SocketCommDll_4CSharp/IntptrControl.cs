@@ -74,7 +74,7 @@ namespace SocketCommDll_4CSharp
                 {
                     if (FromString.Length > 0)
                     {
-                        byte[] ToData = Encoding.Unicode.GetBytes(FromString);
+                        byte[] ToData = Encoding.Unicode.GetBytes(FromString + "\0");
                         if ((null != ToData) && (ToData.Length != 0) && SubAllCreateIntptr(ToData.Length))
                         {
                             Marshal.Copy(ToData, 0, m_PtrMemory, ToData.Length);
