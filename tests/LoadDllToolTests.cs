@@ -112,6 +112,16 @@ namespace SocketCommDll_4CSharp.Tests
         }
 
         [Fact]
+        public void Initialize_TellsTheDelegateConnected_WhenTheHostAlreadyListens()
+        {
+            using (Link link = new Link(true))
+            {
+                Assert.True(link.Initialize());
+                link.WaitFor(enConnectEvent.OnConnected);
+            }
+        }
+
+        [Fact]
         public void ConnectionEvents_FollowTheHost()
         {
             using (Link link = new Link(false))

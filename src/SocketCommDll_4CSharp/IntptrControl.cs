@@ -100,9 +100,9 @@ namespace SocketCommDll_4CSharp
                     {
                         int nEnd = FromString.IndexOf('\0');
                         byte[] ToData = Encoding.Unicode.GetBytes(FromString);
-                        if ((nEnd > 0) && (null != ToData) && (ToData.Length != 0) && (nEnd < ToData.Length) && SubAllCreateIntptr(nEnd))
+                        if ((nEnd > 0) && (null != ToData) && (ToData.Length != 0) && (nEnd < ToData.Length) && SubAllCreateIntptr(nEnd * 2))
                         {
-                            Marshal.Copy(ToData, 0, m_PtrMemory, nEnd);
+                            Marshal.Copy(ToData, 0, m_PtrMemory, nEnd * 2);
                             return nEnd;
                         }
                     }   //if (FromString.Length > 0)

@@ -160,7 +160,6 @@ namespace SocketCommDll_4CSharp.LoadControl
                 SetDllPathName(strDllPath);
                 bool bdllstatus = LoadingDll(m_strDllFullPathAndFileName);
                 bdllstatus &= LinkFuntion();
-                bdllstatus &= Initialize_Dll(m_strDllPath + "\0", (dllConnectStatus != null), (dllReceive != null), bUseReceiveQueueBuffer);
 
                 if (null != dllConnectStatus)
                 {
@@ -176,6 +175,7 @@ namespace SocketCommDll_4CSharp.LoadControl
                         G_DllReceive_Delegate += dllReceive;
                     }
                 }
+                bdllstatus &= Initialize_Dll(m_strDllPath + "\0", (dllConnectStatus != null), (dllReceive != null), bUseReceiveQueueBuffer);
                 m_bExistProcess = !bdllstatus;
                 return bdllstatus;
             }
