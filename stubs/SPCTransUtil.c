@@ -105,36 +105,37 @@ static void *run(void *unused)
             sock = s;
             pthread_mutex_unlock(&lock);
             report(s >= 0 ? OnConnected : OnConnectFail);
-            pthread_mutex_lock(&lock);
-            continue;
-        }
-        int s = sock;
-        pthread_mutex_unlock(&lock);
-        ssize_t length = recv(s, buffer, sizeof buffer, 0);
-        pthread_mutex_lock(&lock);
-        if (!running)
-            break;
-        if (length <= 0)
-        {
-            close(sock);
-            sock = -1;
-            pthread_mutex_unlock(&lock);
-            report(OnDisConnected);
         }
         else
         {
-            if (use_queue)
-            {
-                struct message *message = calloc(1, sizeof *message + length + 1), **end = &queue;
-                memcpy(message->data, buffer, length);
-                while (*end)
-                    end = &(*end)->next;
-                *end = message;
-            }
-            receive_callback callback = on_receive;
+            int s = sock;
             pthread_mutex_unlock(&lock);
-            if (callback)
-                callback(buffer, (int)length);
+            ssize_t length = recv(s, buffer, sizeof buffer, 0);
+            pthread_mutex_lock(&lock);
+            if (!running)
+                break;
+            if (length <= 0)
+            {
+                close(sock);
+                sock = -1;
+                pthread_mutex_unlock(&lock);
+                report(OnDisConnected);
+            }
+            else
+            {
+                if (use_queue)
+                {
+                    struct message *message = calloc(1, sizeof *message + length + 1), **end = &queue;
+                    memcpy(message->data, buffer, length);
+                    while (*end)
+                        end = &(*end)->next;
+                    *end = message;
+                }
+                receive_callback callback = on_receive;
+                pthread_mutex_unlock(&lock);
+                if (callback)
+                    callback(buffer, (int)length);
+            }
         }
         pthread_mutex_lock(&lock);
     }

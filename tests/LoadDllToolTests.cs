@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using SocketCommDll_4CSharp.LoadControl;
 using Xunit;
 
@@ -53,15 +54,16 @@ namespace SocketCommDll_4CSharp.Tests
         }
         public NetworkStream Accept()
         {
-            System.Threading.Tasks.Task<TcpClient> accepting = m_Host.AcceptTcpClientAsync();
+            Task<TcpClient> accepting = m_Host.AcceptTcpClientAsync();
             Assert.True(accepting.Wait(m_Timeout), "the DLL did not connect to the host");
             accepting.Result.ReceiveTimeout = (int)m_Timeout.TotalMilliseconds;
             return accepting.Result.GetStream();
         }
         public void WaitFor(enConnectEvent connectEvent)
         {
-            DateTime deadline = DateTime.Now + m_Timeout;
-            while (m_Events.TryTake(out int nStatus, deadline - DateTime.Now > TimeSpan.Zero ? deadline - DateTime.Now : TimeSpan.Zero))
+            DateTime deadline = DateTime.UtcNow + m_Timeout;
+            TimeSpan left;
+            while (((left = deadline - DateTime.UtcNow) > TimeSpan.Zero) && m_Events.TryTake(out int nStatus, left))
             {
                 if ((int)connectEvent == nStatus)
                 {
