@@ -61,8 +61,8 @@ namespace SocketCommDll_4CSharp.LoadControl
         private _fRegCallBack_ConnectStatus m_fRegisterCallBackConnectStatus { get; set; }
         //2020.12.13
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void _fReceiveDataCallBack(ReceiveDataCallBack socketFuntion);
-        private _fReceiveDataCallBack m_fRegisterReceiveDataCallBack { get; set; }
+        private delegate void _fRegCallBack_ReceiveData(ReceiveDataCallBack socketFuntion);
+        private _fRegCallBack_ReceiveData m_fRegisterReceiveDataCallBack { get; set; }
 
         private IntPtr m_hdll;
         private object m_Locking;
@@ -427,7 +427,7 @@ namespace SocketCommDll_4CSharp.LoadControl
                             ptrFuntion = GetProcAddress(m_hdll, "RegCallBackFun_ReceiveBuffer");
                             if (ptrFuntion != IntPtr.Zero)
                             {
-                                m_fRegisterReceiveDataCallBack = (_fReceiveDataCallBack)Marshal.GetDelegateForFunctionPointer(ptrFuntion, typeof(_fReceiveDataCallBack));
+                                m_fRegisterReceiveDataCallBack = (_fRegCallBack_ReceiveData)Marshal.GetDelegateForFunctionPointer(ptrFuntion, typeof(_fRegCallBack_ReceiveData));
                             }
                         }
                     }   //if (m_hdll != IntPtr.Zero)
