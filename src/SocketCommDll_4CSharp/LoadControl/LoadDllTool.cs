@@ -74,7 +74,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         private string m_strDllFullPathAndFileName;
         private readonly string m_strDllFileName;
         private byte[] m_ReceiveByte;
-        private bool m_bExistProcess;
+        private bool m_bExitProcess;
         private DllReceiveMessage G_DllReceive_Delegate;
         private DllConnectStatus G_DllConnectStatus_Delegate; 
         private IntptrControl m_Intptr_DllPath;
@@ -110,7 +110,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         }
         private void SubInit()
         {
-            m_bExistProcess = false;
+            m_bExitProcess = false;
             G_DllConnectStatus_Delegate = null;
             G_DllReceive_Delegate = null;
 
@@ -156,7 +156,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         {
             try
             {
-                m_bExistProcess = false;
+                m_bExitProcess = false;
                 SetDllPathName(strDllPath);
                 bool bdllstatus = LoadingDll(m_strDllFullPathAndFileName);
                 bdllstatus &= LinkFuntion();
@@ -176,12 +176,12 @@ namespace SocketCommDll_4CSharp.LoadControl
                     }
                 }
                 bdllstatus &= Initialize_Dll(m_strDllPath + "\0", (dllConnectStatus != null), (dllReceive != null), bUseReceiveQueueBuffer);
-                m_bExistProcess = !bdllstatus;
+                m_bExitProcess = !bdllstatus;
                 return bdllstatus;
             }
             catch (Exception msg)
             {
-                m_bExistProcess = true;
+                m_bExitProcess = true;
                 Trace.WriteLine("Error[{0}] in SubInitialize dll", msg.Message);
                 throw;
             }
@@ -263,7 +263,7 @@ namespace SocketCommDll_4CSharp.LoadControl
                             {
                                 lock (m_LockingReceive)
                                 {
-                                    m_bExistProcess = true;
+                                    m_bExitProcess = true;
                                 }       //lock (m_LockingReceive)
                             }
                         }   //if(true==bExitLast)
@@ -578,7 +578,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         {
             lock (m_LockingReceive)
             {
-                if (!m_bExistProcess && (null != G_DllReceive_Delegate) && (nReceiveLength > 0))
+                if (!m_bExitProcess && (null != G_DllReceive_Delegate) && (nReceiveLength > 0))
                 {
                     if ((null == m_ReceiveByte) || ((null != m_ReceiveByte) && (m_ReceiveByte.Length != nReceiveLength)))
                     {
@@ -600,7 +600,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         {
              lock (m_LockingConnect)
             {
-                if (!m_bExistProcess && (null != G_DllConnectStatus_Delegate))
+                if (!m_bExitProcess && (null != G_DllConnectStatus_Delegate))
                 {
                     Trace.WriteLine($"{m_strDllPath}, {strCommEvent}, {nStatus}, {nError}");
                     G_DllConnectStatus_Delegate(strCommEvent, nStatus, nError);
