@@ -82,7 +82,7 @@ namespace SocketCommDll_4CSharp.LoadControl
         private IntptrControl m_Intptr_Path;
         private IntptrControl m_Intptr_Data;
 
-        private readonly char[] m_EndOfText = new char[] { (char)0x00 };
+        private readonly char[] m_EndOfText = new char[] { '\0' };
 
         public LoadDllTool()
         {
