@@ -324,8 +324,7 @@ namespace SocketCommDll_4CSharp.LoadControl
             {
                 if (null != m_fIsASCIITypeDll)
                 {
-                    bool rtn = m_fIsASCIITypeDll();
-                    if (true == rtn)
+                    if (true == m_fIsASCIITypeDll())
                     {
                         return enASCIIBinaryType.ASCIITypeDll;
                     }
