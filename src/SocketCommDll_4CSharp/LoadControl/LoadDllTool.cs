@@ -193,11 +193,11 @@ namespace SocketCommDll_4CSharp.LoadControl
             m_strDllFullPathAndFileName = string.Format(@"{0}{1}", m_strDllPath, m_strDllFileName).Trim();
 
         }
-        private void SetDllPathName(string strDllName)
+        private void SetDllPathName(string strDllPath)
         {
-            if (strDllName.Length > 0)
+            if (strDllPath.Length > 0)
             {
-                string[] strArrayDllPath = strDllName.Split(m_EndOfText, StringSplitOptions.RemoveEmptyEntries);
+                string[] strArrayDllPath = strDllPath.Split(m_EndOfText, StringSplitOptions.RemoveEmptyEntries);
                 if ((null != strArrayDllPath) && (strArrayDllPath.Length != 0) && (strArrayDllPath[0].Length > 0))
                 {
                     char[] charPath = strArrayDllPath[0].Trim().ToCharArray();
